@@ -1,0 +1,1039 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading;
+
+internal partial class Module1 {
+	[FixedAddressValueType]
+	internal static int ExitGuard;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State ExitState;
+
+	[FixedAddressValueType]
+	internal static bool RegistrationPending;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State LoadState;
+
+	[FixedAddressValueType]
+	internal static int AppExitHooked;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State UnloadState;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State RegisterState;
+
+	[FixedAddressValueType]
+	internal static uint __exit_list_size_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe void* ManagedTokenHandle;
+
+	[FixedAddressValueType]
+	internal static int InitRefCount;
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* _getFiberPtrId();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void _amsg_exit(int A_0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void __security_init_cookie();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void Sleep(uint A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void ThrowModuleLoadException(string A_0, Exception A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void ThrowModuleLoadException(string A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void ReportModuleFailure();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void ThrowNestedModuleLoadException(Exception A_0, Exception A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void RegisterModuleUninitializer(EventHandler A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void _cexit();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void terminate();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.i* ConstructString(std.i* A_0, std.i* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void DestroyString(std.i* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe sbyte* GetStringCStr(std.i* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* @new(uint A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void delete(void* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void DeleteArray(void* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.exception* ConstructException(std.exception* A_0, std.exception* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void DestroyException(std.exception* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* _encode_pointer(void* ptr);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* _decode_pointer(void* ptr);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* _encoded_null();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* pExP);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.i* ConstructString(std.i* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.i* ConstructString(std.i* A_0, sbyte* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.u* ReadStreamItem(std.i* A_0, std.u* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.u* ReadStreamValue(std.i* A_0, std.u* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe sbyte* GetStringBuffer(std.i* A_0, uint A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe uint GetStringLength(std.i* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.i* AssignString(std.i* A_0, std.i* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void AssignStringFrom(std.i* A_0, std.i* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe sbyte* ExceptionWhat(std.exception* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.i* ConcatStrings(std.i* A_0, std.i* A_1, sbyte* A_2);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int _strnicmp(sbyte* A_0, sbyte* A_1, uint A_2);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void _invalid_parameter_noinfo();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void __CxxUnregisterExceptionObject(void* A_0, int A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern int __CxxQueryExceptionSize();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int __CxxDetectRethrow(void* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int __CxxRegisterExceptionObject(void* A_0, void* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int __CxxExceptionFilter(void* A_0, void* A_1, int A_2, void* A_3);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void _CxxThrowException(void* A_0, _s__ThrowInfo* A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.exception* ConstructException(std.exception* A_0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.exception* ConstructException(std.exception* A_0, sbyte** A_1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int memmove_s(void* A_0, uint A_1, void* A_2, uint A_3);
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsSafeForManagedCode()
+	{
+		if (__native_dllmain_reason == uint.MaxValue)
+		{
+			return true;
+		}
+		if (__native_vcclrit_reason != uint.MaxValue)
+		{
+			return true;
+		}
+		return __native_dllmain_reason != 1u && __native_dllmain_reason != 0u;
+	}
+
+	internal static unsafe int DoNothing(void* cookie)
+	{
+		GC.KeepAlive(int.MaxValue);
+		return 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool NeedsInitialization()
+	{
+		return (fc() && !bn) || (fd() && !bp && __native_startup_state == __enative_startup_state.__uninitialized);
+	}
+
+	internal static void InitAppExitHooked()
+	{
+		AppExitHooked = 0;
+	}
+
+	internal static void InitExitGuard()
+	{
+		ExitGuard = 0;
+	}
+
+	internal static void InitRegistrationPending()
+	{
+		RegistrationPending = false;
+	}
+
+	internal static void InitUnloadState()
+	{
+		UnloadState = b.Progress.State.NotPermitted;
+	}
+
+	internal static void InitLoadState()
+	{
+		LoadState = b.Progress.State.NotPermitted;
+	}
+
+	internal static void InitRegisterState()
+	{
+		RegisterState = b.Progress.State.NotPermitted;
+	}
+
+	internal static void InitExitState()
+	{
+		ExitState = b.Progress.State.NotPermitted;
+	}
+
+	internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* support)
+	{
+		SetSlotString((HandleSlot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		ff();
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe void InitializeUninitializer(b.LanguageSupport* support)
+	{
+		SetSlotString((HandleSlot*)support, "The C++ module failed to load during registration for the unload events.\n");
+		RegisterModuleUninitializer(new EventHandler(DomainUnload));
+	}
+
+	internal static void UninitializeAppDomain()
+	{
+		_app_exit_callback();
+	}
+
+	internal static unsafe int UninitializeDefaultDomain(void* cookie)
+	{
+		_exit_callback();
+		bn = false;
+		if (bt)
+		{
+			_cexit();
+			__native_startup_state = __enative_startup_state.__uninitialized;
+			bt = false;
+		}
+		bp = false;
+		return 0;
+	}
+
+	[PrePrepareMethod]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal static void DomainUnload(object source, EventArgs arguments)
+	{
+		if (AppExitHooked != 0 && Interlocked.Exchange(ref ExitGuard, 1) == 0)
+		{
+			bool flag = Interlocked.Decrement(ref bq) == 0;
+			_app_exit_callback();
+			if (flag)
+			{
+				fw();
+			}
+		}
+	}
+
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[DebuggerStepThrough]
+	internal static unsafe void Cleanup(b.LanguageSupport* support, Exception innerException)
+	{
+		try
+		{
+			bool flag = Interlocked.Decrement(ref bq) == 0;
+			UninitializeAppDomain();
+			if (flag)
+			{
+				fw();
+			}
+		}
+		catch (Exception iexception)
+		{
+			ThrowNestedModuleLoadException(innerException, iexception);
+		}
+		catch
+		{
+			ThrowNestedModuleLoadException(innerException, null);
+		}
+	}
+
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[DebuggerStepThrough]
+	internal static unsafe void Initialize(b.LanguageSupport* support)
+	{
+		bool flag = false;
+		RuntimeHelpers.PrepareConstrainedRegions();
+		try
+		{
+			SetSlotString((HandleSlot*)support, "The C++ module failed to load.\n");
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+			}
+			finally
+			{
+				Interlocked.Increment(ref bq);
+				flag = true;
+			}
+			ft(support);
+		}
+		catch (Exception ex)
+		{
+			if (flag)
+			{
+				Cleanup(support, ex);
+			}
+			ThrowModuleLoadException(GetSlotString((HandleSlot*)support), ex);
+		}
+		catch
+		{
+			if (flag)
+			{
+				Cleanup(support, null);
+			}
+			ThrowModuleLoadException(GetSlotString((HandleSlot*)support), (Exception)null);
+		}
+	}
+
+	internal static unsafe b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* support)
+	{
+		AllocateSlot((HandleSlot*)support);
+		return support;
+	}
+
+	internal static unsafe void DestroyLanguageSupport(b.LanguageSupport* support)
+	{
+		FreeSlot((HandleSlot*)support);
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe HandleSlot* AllocateSlot(HandleSlot* slot)
+	{
+		IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
+		*(void**)slot = handle.ToPointer();
+		return slot;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe void FreeSlot(HandleSlot* slot)
+	{
+		IntPtr handle = new IntPtr(*(void**)slot);
+		GCHandle gcHandle = (GCHandle)handle;
+		gcHandle.Free();
+		*(void**)slot = null;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe HandleSlot* SetSlotString(HandleSlot* slot, string message)
+	{
+		IntPtr handle = new IntPtr(*(void**)slot);
+		GCHandle gcHandle = (GCHandle)handle;
+		gcHandle.Target = (object)message;
+		return slot;
+	}
+
+	internal static unsafe string GetSlotString(HandleSlot* slot)
+	{
+		IntPtr handle = new IntPtr(*(void**)slot);
+		GCHandle gcHandle = (GCHandle)handle;
+		return (string)gcHandle.Target;
+	}
+
+	internal static unsafe sbyte* LogicErrorWhat(std.logic_error* error)
+	{
+		return GetStringCStr((std.i*)((nint)error + 12));
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe ValueType GetManagedTokenHandle()
+	{
+		if (ManagedTokenHandle != null)
+		{
+			IntPtr intPtr = new IntPtr(ManagedTokenHandle);
+			return (ValueType)GCHandle.FromIntPtr(intPtr);
+		}
+		return null;
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool HasManagedToken()
+	{
+		return gt() != null;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe void EnsureManagedToken()
+	{
+		if (!HasManagedToken())
+		{
+			object value = new object();
+			ManagedTokenHandle = null;
+			gs(value);
+			InitRefCount = 0;
+		}
+		InitRefCount = InitRefCount + 1;
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool AcquireManagedToken()
+	{
+		EnsureManagedToken();
+		return HasManagedToken();
+	}
+
+	[DebuggerStepThrough]
+	internal static void ReleaseManagedToken()
+	{
+		InitRefCount = InitRefCount - 1;
+		if (InitRefCount == 0)
+		{
+			gu();
+		}
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe int _initatexit_m()
+	{
+		int result = 0;
+		if (AcquireManagedToken())
+		{
+			IntPtr intPtr = Marshal.AllocHGlobal(0x80);
+			cy = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+			cz = cy;
+			cx = 32u;
+			result = 1;
+		}
+		return result;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe int _initatexit_app_domain()
+	{
+		if (AcquireManagedToken())
+		{
+			IntPtr intPtr = Marshal.AllocHGlobal(0x80);
+			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+			__onexitend_app_domain = __onexitbegin_app_domain;
+			__exit_list_size_app_domain = 32u;
+		}
+		return 1;
+	}
+
+	[DebuggerStepThrough]
+	internal static ModuleHandle GetThisModuleHandle()
+	{
+		return typeof(b.ThisModule).Module.ModuleHandle;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe delegate*<void*> ResolveMethodPointer(delegate*<void*> methodToken)
+	{
+		ModuleHandle moduleHandle = GetThisModuleHandle();
+		RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int)(void*)methodToken);
+		IntPtr functionPointer = runtimeMethodHandle.GetFunctionPointer();
+		return (delegate*<void*>)functionPointer.ToPointer();
+	}
+
+	internal static unsafe void delete(void* ptr, void* place)
+	{
+	}
+
+	internal static unsafe void DestroyWrongArchiveException(zalnotor.pmm_dotnet_proxy.WrongArchiveException* exception)
+	{
+		DestroyException((std.exception*)exception);
+	}
+
+	internal static unsafe void DestroyExtractPathTooLongException(zalnotor.pmm_dotnet_proxy.ExtractPathTooLongException* exception)
+	{
+		DestroyException((std.exception*)exception);
+	}
+
+	internal static unsafe zalnotor.pmm_dotnet_proxy.Archiver* AssignArchiver(zalnotor.pmm_dotnet_proxy.Archiver* A_0, zalnotor.pmm_dotnet_proxy.Archiver* A_1)
+	{
+		return A_0;
+	}
+
+	internal static psacontentfile.CompressionLevel ConvertCompressionLevel(zalnotor.pmm_dotnet_proxy.CompressionLevel level)
+	{
+		if (level != zalnotor.pmm_dotnet_proxy.CompressionLevel.NoCompression)
+		{
+			if (level != zalnotor.pmm_dotnet_proxy.CompressionLevel.BestSpeed)
+			{
+				if (level != zalnotor.pmm_dotnet_proxy.CompressionLevel.BestCompression)
+				{
+					return psacontentfile.CompressionLevel.BEST_SPEED;
+				}
+				return psacontentfile.CompressionLevel.BEST_COMPRESSION;
+			}
+			return psacontentfile.CompressionLevel.BEST_SPEED;
+		}
+		return psacontentfile.CompressionLevel.NO_COMPRESSION;
+	}
+
+	internal static void AddDirectoryToZip(psacontentfile.PSAZipper zip, string dir, string prefix)
+	{
+		if (!String.IsNullOrEmpty(prefix))
+		{
+			zip.addDirToZip(prefix, dir);
+		}
+		else
+		{
+			prefix = "";
+		}
+		string[] files = Directory.GetFiles(dir);
+		for (int num = 0; num < files.Length; num++)
+		{
+			string fileName = Path.GetFileName(files[num]);
+			String text = Path.Combine(prefix, fileName);
+			string sourceFileName = Path.Combine(dir, fileName);
+			zip.addFileToZip(text, sourceFileName);
+		}
+		string[] directories = Directory.GetDirectories(dir);
+		for (int num = 0; num < directories.Length; num++)
+		{
+			AddDirectoryToZip(zip, Path.Combine(dir, Path.GetFileName(directories[num])), Path.Combine(prefix, Path.GetFileName(directories[num])));
+		}
+	}
+
+	internal static void AddItemToZip(psacontentfile.PSAZipper zip, string path, string item_path)
+	{
+		String text = Path.Combine(path, item_path);
+		if (Directory.Exists(text))
+		{
+			AddDirectoryToZip(zip, text, item_path);
+		}
+		else
+		{
+			zip.addFileToZip(item_path, text);
+		}
+	}
+
+	internal static void ExtractToFile(psacontentfile.IPSAUnpacker zip, string filePath)
+	{
+		FileStream fileStream = new FileStream(filePath, FileMode.Create);
+		try
+		{
+			byte[] array = new byte[0x400];
+			while (true)
+			{
+				long num = zip.read(array);
+				if (num <= 0)
+				{
+					break;
+				}
+				fileStream.Write(array, 0, (int)num);
+			}
+		}
+		finally
+		{
+			fileStream.Close();
+		}
+	}
+
+	internal static psacontentfile.IPSAUnpacker CreateUnpacker(zalnotor.pmm_dotnet_proxy.ArchiveFormat format)
+	{
+		if (format != zalnotor.pmm_dotnet_proxy.ArchiveFormat.Zip)
+		{
+			if (format != zalnotor.pmm_dotnet_proxy.ArchiveFormat.Tar)
+			{
+				if (format != zalnotor.pmm_dotnet_proxy.ArchiveFormat.TarGz)
+				{
+					throw new ArgumentException("Unexpected archive format");
+				}
+				return new psacontentfile.PSAUnTar(true);
+			}
+			return new psacontentfile.PSAUnTar(false);
+		}
+		return new psacontentfile.PSAUnZipper();
+	}
+
+	internal static unsafe void UnpackZip(std.i* path, std.ad* files, std.i* destination, std.ad* unpackedFiles, std.ad* includedItems, std.ad* excludedItems)
+	{
+		hr(path, files, destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat.Zip, unpackedFiles, includedItems, excludedItems);
+	}
+
+	internal static unsafe std.ad* AssignVector(std.ad* target, std.ad* right)
+	{
+		if (target != right)
+		{
+			std.i* rightFirst = *(std.i**)((nint)right + 12);
+			std.i* rightLast = *(std.i**)((nint)right + 16);
+			int count = (int)(((nint)rightLast - (nint)rightFirst) / 28);
+			if (count == 0)
+			{
+				iu(target);
+			}
+			else
+			{
+				std.i* first = *(std.i**)((nint)target + 12);
+				std.i* last = *(std.i**)((nint)target + 16);
+				int size = (int)(((nint)last - (nint)first) / 28);
+				if ((uint)count <= (uint)size)
+				{
+					std.i* newLast = CopyStrings(rightFirst, rightLast, first);
+					std.i* oldLast = *(std.i**)((nint)target + 16);
+					std.i* ptr = newLast;
+					while (ptr != oldLast)
+					{
+						DestroyString(ptr);
+						ptr = (std.i*)((nint)ptr + 28);
+					}
+					*(std.i**)((nint)target + 16) = (std.i*)((nint)(*(std.i**)((nint)target + 12)) + (nint)count * 28);
+				}
+				else
+				{
+					int capacity;
+					if (first == null)
+					{
+						capacity = 0;
+					}
+					else
+					{
+						capacity = (int)(((nint)(*(std.i**)((nint)target + 20)) - (nint)first) / 28);
+					}
+					if ((uint)count <= (uint)capacity)
+					{
+						std.i* middle = (std.i*)((nint)rightFirst + (nint)size * 28);
+						CopyStrings(rightFirst, middle, first);
+						*(std.i**)((nint)target + 16) = kf(target, middle, rightLast, last);
+					}
+					else
+					{
+						if (first != null)
+						{
+							std.i* ptr = first;
+							while (ptr != last)
+							{
+								DestroyString(ptr);
+								ptr = (std.i*)((nint)ptr + 28);
+							}
+							delete(*(void**)((nint)target + 12));
+						}
+						if (BuyStorage(target, (uint)count))
+						{
+							*(std.i**)((nint)target + 16) = kf(target, rightFirst, rightLast, *(std.i**)((nint)target + 12));
+						}
+					}
+				}
+			}
+		}
+		return target;
+	}
+
+	internal static unsafe std.x* VectorBegin(std.ad* vector, std.x* iterator)
+	{
+		std.i* first = *(std.i**)((nint)vector + 12);
+		*(int*)iterator = 0;
+		if (first > *(std.i**)((nint)vector + 16))
+		{
+			_invalid_parameter_noinfo();
+		}
+		*(int*)iterator = *(int*)vector;
+		*(std.i**)((nint)iterator + 4) = first;
+		return iterator;
+	}
+
+	internal static unsafe std.x* VectorEnd(std.ad* vector, std.x* iterator)
+	{
+		std.i* last = *(std.i**)((nint)vector + 16);
+		*(int*)iterator = 0;
+		if (*(std.i**)((nint)vector + 12) > last)
+		{
+			_invalid_parameter_noinfo();
+		}
+		*(int*)iterator = *(int*)vector;
+		*(std.i**)((nint)iterator + 4) = last;
+		return iterator;
+	}
+
+	internal static unsafe std.z.const_iterator* MakeHeadIterator(std.z* tree, std.z.const_iterator* iterator)
+	{
+		*(int*)((nint)iterator + 4) = *(int*)((nint)tree + 24);
+		*(int*)iterator = *(int*)tree;
+		return iterator;
+	}
+
+	internal static unsafe std.z.const_iterator* IncrementIterator(std.z.const_iterator* iterator)
+	{
+		jb(iterator);
+		return iterator;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool IteratorsDiffer(std.z.const_iterator* left, std.z.const_iterator* right)
+	{
+		uint container = (uint)(*(int*)left);
+		if (container == 0u || (int)container != *(int*)right)
+		{
+			_invalid_parameter_noinfo();
+		}
+		return *(int*)((nint)left + 4) != *(int*)((nint)right + 4);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool VectorIteratorsDiffer(std.x* left, std.x* right)
+	{
+		uint container = (uint)(*(int*)left);
+		if (container == 0u || (int)container != *(int*)right)
+		{
+			_invalid_parameter_noinfo();
+		}
+		return *(int*)((nint)left + 4) != *(int*)((nint)right + 4);
+	}
+
+	internal static unsafe void ReleaseStorage(std.aj* storage)
+	{
+		delete(*(void**)storage);
+	}
+
+	internal static unsafe void ReleaseStorage(std.ak* storage)
+	{
+		delete(*(void**)storage);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool BuyStorage(std.ad* vector, uint capacity)
+	{
+		*(int*)((nint)vector + 12) = 0;
+		*(int*)((nint)vector + 16) = 0;
+		*(int*)((nint)vector + 20) = 0;
+		if (capacity == 0u)
+		{
+			return false;
+		}
+		if (153391689u < capacity)
+		{
+			jg();
+		}
+		std.i* ptr = jh((NativeHandle*)((nint)vector + 8), capacity);
+		*(std.i**)((nint)vector + 12) = ptr;
+		*(std.i**)((nint)vector + 16) = ptr;
+		*(std.i**)((nint)vector + 20) = (std.i*)((nint)ptr + (int)capacity * 28);
+		return true;
+	}
+
+	internal static unsafe void DestroyRange(std.ad* vector, std.i* first, std.i* last)
+	{
+		std.i* ptr = first;
+		if (first != last)
+		{
+			do
+			{
+				DestroyString(ptr);
+				ptr = (std.i*)((nint)ptr + 28);
+			}
+			while (ptr != last);
+		}
+	}
+
+	internal static unsafe void TidyVector(std.ad* vector)
+	{
+		std.i* first = *(std.i**)((nint)vector + 12);
+		if (first != null)
+		{
+			std.i* last = *(std.i**)((nint)vector + 16);
+			std.i* ptr = first;
+			while (ptr != last)
+			{
+				DestroyString(ptr);
+				ptr = (std.i*)((nint)ptr + 28);
+			}
+			delete(*(void**)((nint)vector + 12));
+		}
+		*(int*)((nint)vector + 12) = 0;
+		*(int*)((nint)vector + 16) = 0;
+		*(int*)((nint)vector + 20) = 0;
+	}
+
+	internal static unsafe void DeallocateStrings(NativeHandle* allocator, std.i* ptr, uint count)
+	{
+		delete((void*)ptr);
+	}
+
+	internal static unsafe long* FillLongs(std.ae* allocator, long* ptr, uint count, long* value)
+	{
+		uint remaining = count;
+		long* current = ptr;
+		while (remaining > 0u)
+		{
+			*current = *value;
+			remaining = remaining - 1u;
+			current = (long*)((nint)current + 8);
+		}
+		return (long*)((nint)ptr + (int)(count * 8u));
+	}
+
+	internal static unsafe sbyte* NodeIsNil(std.al._Node* node)
+	{
+		return (sbyte*)((nint)node + 69);
+	}
+
+	internal static unsafe std.al._Node** NodeLeft(std.al._Node* node)
+	{
+		return (std.al._Node**)node;
+	}
+
+	internal static unsafe std.al._Node** NodeParent(std.al._Node* node)
+	{
+		return (std.al._Node**)((nint)node + 4);
+	}
+
+	internal static unsafe std.al._Node** NodeRight(std.al._Node* node)
+	{
+		return (std.al._Node**)((nint)node + 8);
+	}
+
+	internal static unsafe void FreeNode(std.ao* allocator, std.al._Node* node, uint count)
+	{
+		delete((void*)node);
+	}
+
+	internal static unsafe std.al._Node** TreeRoot(std.z* tree)
+	{
+		return (std.al._Node**)((nint)(*(std.al._Node**)((nint)tree + 24)) + 4);
+	}
+
+	internal static unsafe void DeallocateLongs(std.ap* allocator, long* ptr, uint count)
+	{
+		delete((void*)ptr);
+	}
+
+	internal static unsafe sbyte* NodeColor(std.al._Node* node)
+	{
+		return (sbyte*)((nint)node + 68);
+	}
+
+	internal static unsafe std.i* CopyStrings(std.i* first, std.i* last, std.i* dest)
+	{
+		std.i* result = (std.i*)(((nint)last - (nint)first) / 28 * 28 + (nint)dest);
+		std.i* ptr = first;
+		if (first != last)
+		{
+			nint offset = (nint)dest - (nint)first;
+			do
+			{
+				AssignString((std.i*)(offset + (nint)ptr), ptr);
+				ptr = (std.i*)((nint)ptr + 28);
+			}
+			while (ptr != last);
+		}
+		return result;
+	}
+
+	internal static unsafe std.i* CopyStringsBackward(std.i* first, std.i* last, std.i* dest)
+	{
+		std.i* result = (std.i*)((nint)dest - ((nint)last - (nint)first) / 28 * 28);
+		std.i* ptr = last;
+		if (first != last)
+		{
+			nint offset = (nint)dest - (nint)last;
+			do
+			{
+				ptr = (std.i*)((nint)ptr - 28);
+				AssignStringFrom((std.i*)(offset + (nint)ptr), ptr);
+			}
+			while (ptr != first);
+		}
+		return result;
+	}
+
+	internal static unsafe long* CopyLongs(std.ae* allocator, long* first, long* last, long* ptr)
+	{
+		uint count = (uint)(int)(((nint)last - (nint)first) >> 3);
+		int byteCount = (int)count * 8;
+		nint end = byteCount + (nint)ptr;
+		if (count > 0u)
+		{
+			memmove_s((void*)ptr, (uint)byteCount, (void*)first, (uint)byteCount);
+		}
+		return (long*)end;
+	}
+
+	internal static unsafe long* CopyLongsBackward(long* first, long* last, long* dest)
+	{
+		int count = (int)(((nint)last - (nint)first) >> 3);
+		int byteCount = count * 8;
+		long* result = (long*)((nint)dest - byteCount);
+		if (count > 0)
+		{
+			memmove_s((void*)result, (uint)byteCount, (void*)first, (uint)byteCount);
+		}
+		return result;
+	}
+
+	internal static unsafe void SwapBytes(sbyte* left, sbyte* right)
+	{
+		if (left != right)
+		{
+			sbyte value = *left;
+			*left = *right;
+			*right = value;
+		}
+	}
+
+	internal static unsafe void ConstructStringAt(NativeHandle* allocator, std.i* ptr, std.i* value)
+	{
+		void* place = (void*)ptr;
+		std.i* target = ptr;
+		bool constructed = false;
+		try
+		{
+			if (ptr != null)
+			{
+				ConstructString(ptr, value);
+			}
+			constructed = true;
+		}
+		finally
+		{
+			if (!constructed)
+			{
+				delete((void*)target, place);
+			}
+		}
+	}
+
+	internal static unsafe string ToManagedString(std.i* str)
+	{
+		IntPtr intPtr = new IntPtr((void*)GetStringCStr(str));
+		return Marshal.PtrToStringAnsi(intPtr);
+	}
+}
