@@ -1,0 +1,270 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+
+internal partial class Module1 {
+	// uint.MaxValue: the loader has not reported a reason.
+	internal static uint __native_dllmain_reason = uint.MaxValue;
+
+	internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+	internal static __enative_startup_state __native_startup_state;
+
+	// Set once this appdomain is initialized.
+	internal static bool bn;
+
+	// Set once the default appdomain is initialized.
+	internal static bool bp;
+
+	// The number of initialized appdomains.
+	internal static int bq;
+
+	// Set when the native start-up ran here, so that unloading runs _cexit.
+	internal static bool bt;
+
+	// The process exit list: its capacity, its encoded start and its encoded end.
+	internal static uint cx;
+
+	internal static unsafe delegate*<void>* cy;
+
+	internal static unsafe delegate*<void>* cz;
+
+	internal static bool fc()
+	{
+		return !fd();
+	}
+
+	internal static bool fd()
+	{
+		return AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
+	internal static void ff()
+	{
+		if (__native_startup_state == __enative_startup_state.__uninitialized)
+		{
+			__native_startup_state = __enative_startup_state.__initializing;
+			_initatexit_m();
+			__native_startup_state = __enative_startup_state.__initialized;
+			bt = true;
+		}
+		bp = true;
+	}
+
+	internal static unsafe void ft(b.LanguageSupport* support)
+	{
+		if (!NeedsInitialization())
+		{
+			return;
+		}
+		if (fd() && !bp)
+		{
+			InitializeDefaultAppDomain(support);
+		}
+		_initatexit_app_domain();
+		bn = true;
+		InitializeUninitializer(support);
+		AppExitHooked = 1;
+	}
+
+	internal static unsafe void fw()
+	{
+		UninitializeDefaultDomain(null);
+	}
+
+	internal static unsafe void gs(object value)
+	{
+		ManagedTokenHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+	}
+
+	internal static ValueType gt()
+	{
+		return GetManagedTokenHandle();
+	}
+
+	internal static unsafe void gu()
+	{
+		if (ManagedTokenHandle != null)
+		{
+			GCHandle.FromIntPtr(new IntPtr(ManagedTokenHandle)).Free();
+			ManagedTokenHandle = null;
+		}
+	}
+
+	internal static unsafe void _app_exit_callback()
+	{
+		RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+	}
+
+	internal static unsafe void _exit_callback()
+	{
+		RunExitList(ref cy, ref cz);
+	}
+
+	// Calls the encoded function pointers of an exit list, last registered first, then frees it.
+	internal static unsafe void RunExitList(ref delegate*<void>* begin, ref delegate*<void>* end)
+	{
+		if (begin == null)
+		{
+			return;
+		}
+		delegate*<void>* first = (delegate*<void>*)_decode_pointer(begin);
+		delegate*<void>* last = (delegate*<void>*)_decode_pointer(end);
+		while (--last >= first)
+		{
+			delegate*<void> callback = (delegate*<void>)_decode_pointer(*last);
+			if (callback != null)
+			{
+				callback();
+			}
+		}
+		Marshal.FreeHGlobal(new IntPtr(first));
+		begin = null;
+		end = null;
+	}
+
+	// Unpacks each archive of files (names in the folder path) into destination, keeping the entries
+	// that lie under an included item (all when none is given) and under no excluded item; the names
+	// of the unpacked files are appended to unpackedFiles.
+	internal static unsafe void hr(std.i* path, std.ad* files, std.i* destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat format, std.ad* unpackedFiles, std.ad* includedItems, std.ad* excludedItems)
+	{
+		string folder = ToManagedString(path);
+		string target = ToManagedString(destination);
+		string[] included = ReadVector(includedItems);
+		string[] excluded = ReadVector(excludedItems);
+		foreach (string file in ReadVector(files))
+		{
+			psacontentfile.IPSAUnpacker unpacker = CreateUnpacker(format);
+			unpacker.open(Path.Combine(folder, file));
+			try
+			{
+				string name;
+				while ((name = unpacker.nextEntry()) != null)
+				{
+					string entry = name;
+					if ((included.Length > 0 && !Array.Exists(included, item => IsUnder(entry, item))) || Array.Exists(excluded, item => IsUnder(entry, item)))
+					{
+						continue;
+					}
+					string filePath = Path.Combine(target, entry);
+					if (unpacker.isDirectory())
+					{
+						Directory.CreateDirectory(filePath);
+						continue;
+					}
+					Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+					ExtractToFile(unpacker, filePath);
+					PushString(unpackedFiles, entry);
+				}
+			}
+			finally
+			{
+				unpacker.close();
+			}
+		}
+	}
+
+	internal static bool IsUnder(string name, string item)
+	{
+		string trimmed = item.TrimEnd('/', '\\');
+		return name.TrimEnd('/', '\\') == trimmed || name.StartsWith(trimmed + "/") || name.StartsWith(trimmed + "\\");
+	}
+
+	internal static unsafe string[] ReadVector(std.ad* vector)
+	{
+		std.i* first = *(std.i**)((nint)vector + 12);
+		std.i* last = *(std.i**)((nint)vector + 16);
+		string[] result = new string[((nint)last - (nint)first) / 28];
+		for (int index = 0; index < result.Length; index++)
+		{
+			result[index] = ToManagedString((std.i*)((nint)first + index * 28));
+		}
+		return result;
+	}
+
+	// Appends a copy of value to the vector, doubling its storage when it is full.
+	internal static unsafe void PushString(std.ad* vector, string value)
+	{
+		std.i* last = *(std.i**)((nint)vector + 16);
+		if (last == *(std.i**)((nint)vector + 20))
+		{
+			std.i* first = *(std.i**)((nint)vector + 12);
+			uint size = (uint)(((nint)last - (nint)first) / 28);
+			uint capacity = size == 0u ? 1u : size * 2u;
+			if (153391689u < capacity)
+			{
+				jg();
+			}
+			std.i* storage = jh((NativeHandle*)((nint)vector + 8), capacity);
+			last = kf(vector, first, last, storage);
+			TidyVector(vector);
+			*(std.i**)((nint)vector + 12) = storage;
+			*(std.i**)((nint)vector + 20) = (std.i*)((nint)storage + (nint)capacity * 28);
+		}
+		IntPtr text = Marshal.StringToHGlobalAnsi(value);
+		try
+		{
+			ConstructString(last, (sbyte*)text.ToPointer());
+		}
+		finally
+		{
+			Marshal.FreeHGlobal(text);
+		}
+		*(std.i**)((nint)vector + 16) = (std.i*)((nint)last + 28);
+	}
+
+	// Empties the vector and keeps its storage.
+	internal static unsafe void iu(std.ad* vector)
+	{
+		std.i* first = *(std.i**)((nint)vector + 12);
+		DestroyRange(vector, first, *(std.i**)((nint)vector + 16));
+		*(std.i**)((nint)vector + 16) = first;
+	}
+
+	// Moves a tree iterator to the next node in order.
+	internal static unsafe void jb(std.z.const_iterator* iterator)
+	{
+		std.al._Node* node = *(std.al._Node**)((nint)iterator + 4);
+		if (*NodeIsNil(node) != 0)
+		{
+			_invalid_parameter_noinfo();
+			return;
+		}
+		std.al._Node* next = *NodeRight(node);
+		if (*NodeIsNil(next) == 0)
+		{
+			while (*NodeIsNil(*NodeLeft(next)) == 0)
+			{
+				next = *NodeLeft(next);
+			}
+		}
+		else
+		{
+			while (*NodeIsNil(next = *NodeParent(node)) == 0 && node == *NodeRight(next))
+			{
+				node = next;
+			}
+		}
+		*(std.al._Node**)((nint)iterator + 4) = next;
+	}
+
+	internal static void jg()
+	{
+		throw new InvalidOperationException("vector<T> too long");
+	}
+
+	internal static unsafe std.i* jh(NativeHandle* allocator, uint count)
+	{
+		return (std.i*)@new(count * 28u);
+	}
+
+	// Copies [first, last) into the raw storage at dest and returns the end of the copies.
+	internal static unsafe std.i* kf(std.ad* vector, std.i* first, std.i* last, std.i* dest)
+	{
+		for (; first != last; first = (std.i*)((nint)first + 28), dest = (std.i*)((nint)dest + 28))
+		{
+			ConstructStringAt((NativeHandle*)((nint)vector + 8), dest, first);
+		}
+		return dest;
+	}
+}
