@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using psadumpschema;
 using psadumpagent;
-using psadumpschema.Filers;
-using psadumpschema.Cron;
 using psa9dumpagent;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
