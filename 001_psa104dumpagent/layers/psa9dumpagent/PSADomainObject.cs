@@ -32,14 +32,7 @@ namespace psa9dumpagent
 
         public virtual void dump()
         {
-            domainParams = new Dictionary<string, string>();
-            using (PSASQLRecordSet rs = Db.query("SELECT param, val FROM dom_param WHERE dom_id = @p0", Domain.id))
-            {
-                while (rs.next())
-                {
-                    domainParams[rs["param"]] = rs["val"];
-                }
-            }
+            domainParams = Db.queryMap("SELECT param AS name, val AS value FROM dom_param WHERE dom_id = @p0", Domain.id);
             bool hosted;
             using (PSASQLRecordSet rs = Db.query("SELECT dom_id FROM hosting WHERE dom_id = @p0", Domain.id))
             {

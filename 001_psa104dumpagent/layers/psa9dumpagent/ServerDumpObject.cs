@@ -9,7 +9,7 @@ namespace psa9dumpagent
     /// </summary>
     public class ServerDumpObject
     {
-        protected IDictionary<string, string> serverParams = new Dictionary<string, string>();
+        protected IDictionary<string, string> serverParams;
 
         public ServerDumpObject(Psa9DumpAgent dumpAgent, Admin owner, Server server)
         {
@@ -27,13 +27,7 @@ namespace psa9dumpagent
 
         public void dump()
         {
-            using (PSASQLRecordSet rs = Db.query("SELECT param, val FROM misc"))
-            {
-                while (rs.next())
-                {
-                    serverParams[rs["param"]] = rs["val"];
-                }
-            }
+            serverParams = Db.queryMap("SELECT param AS name, val AS value FROM misc");
             doServerDump();
         }
 

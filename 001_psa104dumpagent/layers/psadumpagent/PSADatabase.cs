@@ -37,6 +37,22 @@ namespace psadumpagent
                 }
             }
         }
+
+        /// <summary>
+        /// Runs the SQL like query() and maps the column "name" of each row to its column "value".
+        /// </summary>
+        public Dictionary<string, string> queryMap(string sql, params object[] values)
+        {
+            Dictionary<string, string> map = new Dictionary<string, string>();
+            using (PSASQLRecordSet rs = query(sql, values))
+            {
+                while (rs.next())
+                {
+                    map[rs["name"]] = rs["value"];
+                }
+            }
+            return map;
+        }
     }
 
     /// <summary>
