@@ -11,78 +11,78 @@ internal partial class Module1 {
 	internal static __enative_startup_state __native_startup_state;
 
 	// Set once this appdomain is initialized.
-	internal static bool bn;
+	internal static bool AppDomainInitialized;
 
 	// Set once the default appdomain is initialized.
-	internal static bool bp;
+	internal static bool DefaultDomainInitialized;
 
 	// The number of initialized appdomains.
-	internal static int bq;
+	internal static int InitializedAppDomainCount;
 
 	// Set when the native start-up ran here, so that unloading runs _cexit.
-	internal static bool bt;
+	internal static bool NativeInitializedHere;
 
 	// The process exit list: its capacity, its encoded start and its encoded end.
-	internal static uint cx;
+	internal static uint __exit_list_size_m;
 
-	internal static unsafe delegate*<void>* cy;
+	internal static unsafe delegate*<void>* __onexitbegin_m;
 
-	internal static unsafe delegate*<void>* cz;
+	internal static unsafe delegate*<void>* __onexitend_m;
 
-	internal static bool fc()
+	internal static bool IsNonDefaultDomain()
 	{
-		return !fd();
+		return !IsDefaultDomain();
 	}
 
-	internal static bool fd()
+	internal static bool IsDefaultDomain()
 	{
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
-	internal static void ff()
+	internal static void InitializeNative()
 	{
 		if (__native_startup_state == __enative_startup_state.__uninitialized)
 		{
 			__native_startup_state = __enative_startup_state.__initializing;
 			_initatexit_m();
 			__native_startup_state = __enative_startup_state.__initialized;
-			bt = true;
+			NativeInitializedHere = true;
 		}
-		bp = true;
+		DefaultDomainInitialized = true;
 	}
 
-	internal static unsafe void ft(b.LanguageSupport* support)
+	internal static unsafe void InitializeAppDomain(b.LanguageSupport* support)
 	{
 		if (!NeedsInitialization())
 		{
 			return;
 		}
-		if (fd() && !bp)
+		if (IsDefaultDomain() && !DefaultDomainInitialized)
 		{
 			InitializeDefaultAppDomain(support);
 		}
 		_initatexit_app_domain();
-		bn = true;
+		AppDomainInitialized = true;
 		InitializeUninitializer(support);
 		AppExitHooked = 1;
 	}
 
-	internal static unsafe void fw()
+	internal static unsafe void DoUninitializeDefaultDomain()
 	{
 		UninitializeDefaultDomain(null);
 	}
 
-	internal static unsafe void gs(object value)
+	internal static unsafe void SetManagedToken(object value)
 	{
 		ManagedTokenHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
-	internal static ValueType gt()
+	internal static ValueType GetManagedToken()
 	{
 		return GetManagedTokenHandle();
 	}
 
-	internal static unsafe void gu()
+	internal static unsafe void FreeManagedToken()
 	{
 		if (ManagedTokenHandle != null)
 		{
@@ -98,7 +98,7 @@ internal partial class Module1 {
 
 	internal static unsafe void _exit_callback()
 	{
-		RunExitList(ref cy, ref cz);
+		RunExitList(ref __onexitbegin_m, ref __onexitend_m);
 	}
 
 	// Calls the encoded function pointers of an exit list, last registered first, then frees it.
@@ -126,7 +126,7 @@ internal partial class Module1 {
 	// Unpacks each archive of files (names in the folder path) into destination, keeping the entries
 	// that lie under an included item (all when none is given) and under no excluded item; the names
 	// of the unpacked files are appended to unpackedFiles.
-	internal static unsafe void hr(std.i* path, std.ad* files, std.i* destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat format, std.ad* unpackedFiles, std.ad* includedItems, std.ad* excludedItems)
+	internal static unsafe void UnpackArchives(std.i* path, std.ad* files, std.i* destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat format, std.ad* unpackedFiles, std.ad* includedItems, std.ad* excludedItems)
 	{
 		string folder = ToManagedString(path);
 		string target = ToManagedString(destination);
@@ -193,10 +193,10 @@ internal partial class Module1 {
 			uint capacity = size == 0u ? 1u : size * 2u;
 			if (153391689u < capacity)
 			{
-				jg();
+				ThrowVectorTooLong();
 			}
-			std.i* storage = jh((NativeHandle*)((nint)vector + 8), capacity);
-			last = kf(vector, first, last, storage);
+			std.i* storage = AllocateStrings((NativeHandle*)((nint)vector + 8), capacity);
+			last = CopyConstructStrings(vector, first, last, storage);
 			TidyVector(vector);
 			*(std.i**)((nint)vector + 12) = storage;
 			*(std.i**)((nint)vector + 20) = (std.i*)((nint)storage + (nint)capacity * 28);
@@ -214,7 +214,7 @@ internal partial class Module1 {
 	}
 
 	// Empties the vector and keeps its storage.
-	internal static unsafe void iu(std.ad* vector)
+	internal static unsafe void ClearVector(std.ad* vector)
 	{
 		std.i* first = *(std.i**)((nint)vector + 12);
 		DestroyRange(vector, first, *(std.i**)((nint)vector + 16));
@@ -222,7 +222,7 @@ internal partial class Module1 {
 	}
 
 	// Moves a tree iterator to the next node in order.
-	internal static unsafe void jb(std.z.const_iterator* iterator)
+	internal static unsafe void MoveToNextNode(std.z.const_iterator* iterator)
 	{
 		std.al._Node* node = *(std.al._Node**)((nint)iterator + 4);
 		if (*NodeIsNil(node) != 0)
@@ -248,18 +248,18 @@ internal partial class Module1 {
 		*(std.al._Node**)((nint)iterator + 4) = next;
 	}
 
-	internal static void jg()
+	internal static void ThrowVectorTooLong()
 	{
 		throw new InvalidOperationException("vector<T> too long");
 	}
 
-	internal static unsafe std.i* jh(NativeHandle* allocator, uint count)
+	internal static unsafe std.i* AllocateStrings(NativeHandle* allocator, uint count)
 	{
 		return (std.i*)@new(count * 28u);
 	}
 
 	// Copies [first, last) into the raw storage at dest and returns the end of the copies.
-	internal static unsafe std.i* kf(std.ad* vector, std.i* first, std.i* last, std.i* dest)
+	internal static unsafe std.i* CopyConstructStrings(std.ad* vector, std.i* first, std.i* last, std.i* dest)
 	{
 		for (; first != last; first = (std.i*)((nint)first + 28), dest = (std.i*)((nint)dest + 28))
 		{

@@ -285,7 +285,7 @@ internal partial class Module1 {
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return (fc() && !bn) || (fd() && !bp && __native_startup_state == __enative_startup_state.__uninitialized);
+		return (IsNonDefaultDomain() && !AppDomainInitialized) || (IsDefaultDomain() && !DefaultDomainInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	internal static void InitAppExitHooked()
@@ -326,7 +326,7 @@ internal partial class Module1 {
 	internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* support)
 	{
 		SetSlotString((HandleSlot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		ff();
+		InitializeNative();
 	}
 
 	[DebuggerStepThrough]
@@ -344,14 +344,14 @@ internal partial class Module1 {
 	internal static unsafe int UninitializeDefaultDomain(void* cookie)
 	{
 		_exit_callback();
-		bn = false;
-		if (bt)
+		AppDomainInitialized = false;
+		if (NativeInitializedHere)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			bt = false;
+			NativeInitializedHere = false;
 		}
-		bp = false;
+		DefaultDomainInitialized = false;
 		return 0;
 	}
 
@@ -361,11 +361,11 @@ internal partial class Module1 {
 	{
 		if (AppExitHooked != 0 && Interlocked.Exchange(ref ExitGuard, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref bq) == 0;
+			bool flag = Interlocked.Decrement(ref InitializedAppDomainCount) == 0;
 			_app_exit_callback();
 			if (flag)
 			{
-				fw();
+				DoUninitializeDefaultDomain();
 			}
 		}
 	}
@@ -376,11 +376,11 @@ internal partial class Module1 {
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref bq) == 0;
+			bool flag = Interlocked.Decrement(ref InitializedAppDomainCount) == 0;
 			UninitializeAppDomain();
 			if (flag)
 			{
-				fw();
+				DoUninitializeDefaultDomain();
 			}
 		}
 		catch (Exception iexception)
@@ -408,10 +408,10 @@ internal partial class Module1 {
 			}
 			finally
 			{
-				Interlocked.Increment(ref bq);
+				Interlocked.Increment(ref InitializedAppDomainCount);
 				flag = true;
 			}
-			ft(support);
+			InitializeAppDomain(support);
 		}
 		catch (Exception ex)
 		{
@@ -495,7 +495,7 @@ internal partial class Module1 {
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasManagedToken()
 	{
-		return gt() != null;
+		return GetManagedToken() != null;
 	}
 
 	[DebuggerStepThrough]
@@ -505,7 +505,7 @@ internal partial class Module1 {
 		{
 			object value = new object();
 			ManagedTokenHandle = null;
-			gs(value);
+			SetManagedToken(value);
 			InitRefCount = 0;
 		}
 		InitRefCount = InitRefCount + 1;
@@ -525,7 +525,7 @@ internal partial class Module1 {
 		InitRefCount = InitRefCount - 1;
 		if (InitRefCount == 0)
 		{
-			gu();
+			FreeManagedToken();
 		}
 	}
 
@@ -536,9 +536,9 @@ internal partial class Module1 {
 		if (AcquireManagedToken())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(0x80);
-			cy = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
-			cz = cy;
-			cx = 32u;
+			__onexitbegin_m = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size_m = 32u;
 			result = 1;
 		}
 		return result;
@@ -586,9 +586,9 @@ internal partial class Module1 {
 		DestroyException((std.exception*)exception);
 	}
 
-	internal static unsafe zalnotor.pmm_dotnet_proxy.Archiver* AssignArchiver(zalnotor.pmm_dotnet_proxy.Archiver* A_0, zalnotor.pmm_dotnet_proxy.Archiver* A_1)
+	internal static unsafe zalnotor.pmm_dotnet_proxy.Archiver* AssignArchiver(zalnotor.pmm_dotnet_proxy.Archiver* target, zalnotor.pmm_dotnet_proxy.Archiver* source)
 	{
-		return A_0;
+		return target;
 	}
 
 	internal static psacontentfile.CompressionLevel ConvertCompressionLevel(zalnotor.pmm_dotnet_proxy.CompressionLevel level)
@@ -687,7 +687,7 @@ internal partial class Module1 {
 
 	internal static unsafe void UnpackZip(std.i* path, std.ad* files, std.i* destination, std.ad* unpackedFiles, std.ad* includedItems, std.ad* excludedItems)
 	{
-		hr(path, files, destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat.Zip, unpackedFiles, includedItems, excludedItems);
+		UnpackArchives(path, files, destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat.Zip, unpackedFiles, includedItems, excludedItems);
 	}
 
 	internal static unsafe std.ad* AssignVector(std.ad* target, std.ad* right)
@@ -699,7 +699,7 @@ internal partial class Module1 {
 			int count = (int)(((nint)rightLast - (nint)rightFirst) / 28);
 			if (count == 0)
 			{
-				iu(target);
+				ClearVector(target);
 			}
 			else
 			{
@@ -733,7 +733,7 @@ internal partial class Module1 {
 					{
 						std.i* middle = (std.i*)((nint)rightFirst + (nint)size * 28);
 						CopyStrings(rightFirst, middle, first);
-						*(std.i**)((nint)target + 16) = kf(target, middle, rightLast, last);
+						*(std.i**)((nint)target + 16) = CopyConstructStrings(target, middle, rightLast, last);
 					}
 					else
 					{
@@ -749,7 +749,7 @@ internal partial class Module1 {
 						}
 						if (BuyStorage(target, (uint)count))
 						{
-							*(std.i**)((nint)target + 16) = kf(target, rightFirst, rightLast, *(std.i**)((nint)target + 12));
+							*(std.i**)((nint)target + 16) = CopyConstructStrings(target, rightFirst, rightLast, *(std.i**)((nint)target + 12));
 						}
 					}
 				}
@@ -793,7 +793,7 @@ internal partial class Module1 {
 
 	internal static unsafe std.z.const_iterator* IncrementIterator(std.z.const_iterator* iterator)
 	{
-		jb(iterator);
+		MoveToNextNode(iterator);
 		return iterator;
 	}
 
@@ -841,9 +841,9 @@ internal partial class Module1 {
 		}
 		if (153391689u < capacity)
 		{
-			jg();
+			ThrowVectorTooLong();
 		}
-		std.i* ptr = jh((NativeHandle*)((nint)vector + 8), capacity);
+		std.i* ptr = AllocateStrings((NativeHandle*)((nint)vector + 8), capacity);
 		*(std.i**)((nint)vector + 12) = ptr;
 		*(std.i**)((nint)vector + 16) = ptr;
 		*(std.i**)((nint)vector + 20) = (std.i*)((nint)ptr + (int)capacity * 28);
