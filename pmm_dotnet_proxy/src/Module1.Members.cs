@@ -51,7 +51,7 @@ internal partial class Module1 {
 		DefaultDomainInitialized = true;
 	}
 
-	internal static unsafe void InitializeAppDomain(b.LanguageSupport* support)
+	internal static unsafe void InitializeAppDomain(CrtImplementationDetails.LanguageSupport* support)
 	{
 		if (!NeedsInitialization())
 		{
@@ -126,7 +126,7 @@ internal partial class Module1 {
 	// Unpacks each archive of files (names in the folder path) into destination, keeping the entries
 	// that lie under an included item (all when none is given) and under no excluded item; the names
 	// of the unpacked files are appended to unpackedFiles.
-	internal static unsafe void UnpackArchives(std.i* path, std.ad* files, std.i* destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat format, std.ad* unpackedFiles, std.ad* includedItems, std.ad* excludedItems)
+	internal static unsafe void UnpackArchives(std.basic_string* path, std.vector* files, std.basic_string* destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat format, std.vector* unpackedFiles, std.vector* includedItems, std.vector* excludedItems)
 	{
 		string folder = ToManagedString(path);
 		string target = ToManagedString(destination);
@@ -170,36 +170,36 @@ internal partial class Module1 {
 		return name.TrimEnd('/', '\\') == trimmed || name.StartsWith(trimmed + "/") || name.StartsWith(trimmed + "\\");
 	}
 
-	internal static unsafe string[] ReadVector(std.ad* vector)
+	internal static unsafe string[] ReadVector(std.vector* vector)
 	{
-		std.i* first = *(std.i**)((nint)vector + 12);
-		std.i* last = *(std.i**)((nint)vector + 16);
+		std.basic_string* first = *(std.basic_string**)((nint)vector + 12);
+		std.basic_string* last = *(std.basic_string**)((nint)vector + 16);
 		string[] result = new string[((nint)last - (nint)first) / 28];
 		for (int index = 0; index < result.Length; index++)
 		{
-			result[index] = ToManagedString((std.i*)((nint)first + index * 28));
+			result[index] = ToManagedString((std.basic_string*)((nint)first + index * 28));
 		}
 		return result;
 	}
 
 	// Appends a copy of value to the vector, doubling its storage when it is full.
-	internal static unsafe void PushString(std.ad* vector, string value)
+	internal static unsafe void PushString(std.vector* vector, string value)
 	{
-		std.i* last = *(std.i**)((nint)vector + 16);
-		if (last == *(std.i**)((nint)vector + 20))
+		std.basic_string* last = *(std.basic_string**)((nint)vector + 16);
+		if (last == *(std.basic_string**)((nint)vector + 20))
 		{
-			std.i* first = *(std.i**)((nint)vector + 12);
+			std.basic_string* first = *(std.basic_string**)((nint)vector + 12);
 			uint size = (uint)(((nint)last - (nint)first) / 28);
 			uint capacity = size == 0u ? 1u : size * 2u;
 			if (153391689u < capacity)
 			{
 				ThrowVectorTooLong();
 			}
-			std.i* storage = AllocateStrings((NativeHandle*)((nint)vector + 8), capacity);
+			std.basic_string* storage = AllocateStrings((NativeHandle*)((nint)vector + 8), capacity);
 			last = CopyConstructStrings(vector, first, last, storage);
 			TidyVector(vector);
-			*(std.i**)((nint)vector + 12) = storage;
-			*(std.i**)((nint)vector + 20) = (std.i*)((nint)storage + (nint)capacity * 28);
+			*(std.basic_string**)((nint)vector + 12) = storage;
+			*(std.basic_string**)((nint)vector + 20) = (std.basic_string*)((nint)storage + (nint)capacity * 28);
 		}
 		IntPtr text = Marshal.StringToHGlobalAnsi(value);
 		try
@@ -210,27 +210,27 @@ internal partial class Module1 {
 		{
 			Marshal.FreeHGlobal(text);
 		}
-		*(std.i**)((nint)vector + 16) = (std.i*)((nint)last + 28);
+		*(std.basic_string**)((nint)vector + 16) = (std.basic_string*)((nint)last + 28);
 	}
 
 	// Empties the vector and keeps its storage.
-	internal static unsafe void ClearVector(std.ad* vector)
+	internal static unsafe void ClearVector(std.vector* vector)
 	{
-		std.i* first = *(std.i**)((nint)vector + 12);
-		DestroyRange(vector, first, *(std.i**)((nint)vector + 16));
-		*(std.i**)((nint)vector + 16) = first;
+		std.basic_string* first = *(std.basic_string**)((nint)vector + 12);
+		DestroyRange(vector, first, *(std.basic_string**)((nint)vector + 16));
+		*(std.basic_string**)((nint)vector + 16) = first;
 	}
 
 	// Moves a tree iterator to the next node in order.
-	internal static unsafe void MoveToNextNode(std.z.const_iterator* iterator)
+	internal static unsafe void MoveToNextNode(std.tree.const_iterator* iterator)
 	{
-		std.al._Node* node = *(std.al._Node**)((nint)iterator + 4);
+		std.tree._Node* node = *(std.tree._Node**)((nint)iterator + 4);
 		if (*NodeIsNil(node) != 0)
 		{
 			_invalid_parameter_noinfo();
 			return;
 		}
-		std.al._Node* next = *NodeRight(node);
+		std.tree._Node* next = *NodeRight(node);
 		if (*NodeIsNil(next) == 0)
 		{
 			while (*NodeIsNil(*NodeLeft(next)) == 0)
@@ -245,7 +245,7 @@ internal partial class Module1 {
 				node = next;
 			}
 		}
-		*(std.al._Node**)((nint)iterator + 4) = next;
+		*(std.tree._Node**)((nint)iterator + 4) = next;
 	}
 
 	internal static void ThrowVectorTooLong()
@@ -253,15 +253,15 @@ internal partial class Module1 {
 		throw new InvalidOperationException("vector<T> too long");
 	}
 
-	internal static unsafe std.i* AllocateStrings(NativeHandle* allocator, uint count)
+	internal static unsafe std.basic_string* AllocateStrings(NativeHandle* allocator, uint count)
 	{
-		return (std.i*)@new(count * 28u);
+		return (std.basic_string*)@new(count * 28u);
 	}
 
 	// Copies [first, last) into the raw storage at dest and returns the end of the copies.
-	internal static unsafe std.i* CopyConstructStrings(std.ad* vector, std.i* first, std.i* last, std.i* dest)
+	internal static unsafe std.basic_string* CopyConstructStrings(std.vector* vector, std.basic_string* first, std.basic_string* last, std.basic_string* dest)
 	{
-		for (; first != last; first = (std.i*)((nint)first + 28), dest = (std.i*)((nint)dest + 28))
+		for (; first != last; first = (std.basic_string*)((nint)first + 28), dest = (std.basic_string*)((nint)dest + 28))
 		{
 			ConstructStringAt((NativeHandle*)((nint)vector + 8), dest, first);
 		}

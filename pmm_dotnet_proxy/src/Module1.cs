@@ -12,22 +12,22 @@ internal partial class Module1 {
 	internal static int ExitGuard;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State ExitState;
+	internal static CrtImplementationDetails.Progress.State ExitState;
 
 	[FixedAddressValueType]
 	internal static bool RegistrationPending;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State LoadState;
+	internal static CrtImplementationDetails.Progress.State LoadState;
 
 	[FixedAddressValueType]
 	internal static int AppExitHooked;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State UnloadState;
+	internal static CrtImplementationDetails.Progress.State UnloadState;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State RegisterState;
+	internal static CrtImplementationDetails.Progress.State RegisterState;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -100,17 +100,17 @@ internal partial class Module1 {
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.i* ConstructString(std.i* A_0, std.i* A_1);
+	public static extern unsafe std.basic_string* ConstructString(std.basic_string* A_0, std.basic_string* A_1);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void DestroyString(std.i* A_0);
+	public static extern unsafe void DestroyString(std.basic_string* A_0);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe sbyte* GetStringCStr(std.i* A_0);
+	public static extern unsafe sbyte* GetStringCStr(std.basic_string* A_0);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -160,42 +160,42 @@ internal partial class Module1 {
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.i* ConstructString(std.i* A_0);
+	public static extern unsafe std.basic_string* ConstructString(std.basic_string* A_0);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.i* ConstructString(std.i* A_0, sbyte* A_1);
+	public static extern unsafe std.basic_string* ConstructString(std.basic_string* A_0, sbyte* A_1);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.u* ReadStreamItem(std.i* A_0, std.u* A_1);
+	public static extern unsafe std.istream* ReadStreamItem(std.basic_string* A_0, std.istream* A_1);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.u* ReadStreamValue(std.i* A_0, std.u* A_1);
+	public static extern unsafe std.istream* ReadStreamValue(std.basic_string* A_0, std.istream* A_1);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe sbyte* GetStringBuffer(std.i* A_0, uint A_1);
+	public static extern unsafe sbyte* GetStringBuffer(std.basic_string* A_0, uint A_1);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe uint GetStringLength(std.i* A_0);
+	public static extern unsafe uint GetStringLength(std.basic_string* A_0);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.i* AssignString(std.i* A_0, std.i* A_1);
+	public static extern unsafe std.basic_string* AssignString(std.basic_string* A_0, std.basic_string* A_1);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void AssignStringFrom(std.i* A_0, std.i* A_1);
+	public static extern unsafe void AssignStringFrom(std.basic_string* A_0, std.basic_string* A_1);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -205,7 +205,7 @@ internal partial class Module1 {
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.i* ConcatStrings(std.i* A_0, std.i* A_1, sbyte* A_2);
+	public static extern unsafe std.basic_string* ConcatStrings(std.basic_string* A_0, std.basic_string* A_1, sbyte* A_2);
 
 	[DllImport("pmm_dotnet_proxy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -305,32 +305,32 @@ internal partial class Module1 {
 
 	internal static void InitUnloadState()
 	{
-		UnloadState = b.Progress.State.NotPermitted;
+		UnloadState = CrtImplementationDetails.Progress.State.NotPermitted;
 	}
 
 	internal static void InitLoadState()
 	{
-		LoadState = b.Progress.State.NotPermitted;
+		LoadState = CrtImplementationDetails.Progress.State.NotPermitted;
 	}
 
 	internal static void InitRegisterState()
 	{
-		RegisterState = b.Progress.State.NotPermitted;
+		RegisterState = CrtImplementationDetails.Progress.State.NotPermitted;
 	}
 
 	internal static void InitExitState()
 	{
-		ExitState = b.Progress.State.NotPermitted;
+		ExitState = CrtImplementationDetails.Progress.State.NotPermitted;
 	}
 
-	internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* support)
+	internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* support)
 	{
 		SetSlotString((HandleSlot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		InitializeNative();
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void InitializeUninitializer(b.LanguageSupport* support)
+	internal static unsafe void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* support)
 	{
 		SetSlotString((HandleSlot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new EventHandler(DomainUnload));
@@ -372,7 +372,7 @@ internal partial class Module1 {
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal static unsafe void Cleanup(b.LanguageSupport* support, Exception innerException)
+	internal static unsafe void Cleanup(CrtImplementationDetails.LanguageSupport* support, Exception innerException)
 	{
 		try
 		{
@@ -395,7 +395,7 @@ internal partial class Module1 {
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal static unsafe void Initialize(b.LanguageSupport* support)
+	internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* support)
 	{
 		bool flag = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
@@ -431,13 +431,13 @@ internal partial class Module1 {
 		}
 	}
 
-	internal static unsafe b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* support)
+	internal static unsafe CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
 	{
 		AllocateSlot((HandleSlot*)support);
 		return support;
 	}
 
-	internal static unsafe void DestroyLanguageSupport(b.LanguageSupport* support)
+	internal static unsafe void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
 	{
 		FreeSlot((HandleSlot*)support);
 	}
@@ -477,7 +477,7 @@ internal partial class Module1 {
 
 	internal static unsafe sbyte* LogicErrorWhat(std.logic_error* error)
 	{
-		return GetStringCStr((std.i*)((nint)error + 12));
+		return GetStringCStr((std.basic_string*)((nint)error + 12));
 	}
 
 	[DebuggerStepThrough]
@@ -560,7 +560,7 @@ internal partial class Module1 {
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]
@@ -685,17 +685,17 @@ internal partial class Module1 {
 		return new psacontentfile.PSAUnZipper();
 	}
 
-	internal static unsafe void UnpackZip(std.i* path, std.ad* files, std.i* destination, std.ad* unpackedFiles, std.ad* includedItems, std.ad* excludedItems)
+	internal static unsafe void UnpackZip(std.basic_string* path, std.vector* files, std.basic_string* destination, std.vector* unpackedFiles, std.vector* includedItems, std.vector* excludedItems)
 	{
 		UnpackArchives(path, files, destination, zalnotor.pmm_dotnet_proxy.ArchiveFormat.Zip, unpackedFiles, includedItems, excludedItems);
 	}
 
-	internal static unsafe std.ad* AssignVector(std.ad* target, std.ad* right)
+	internal static unsafe std.vector* AssignVector(std.vector* target, std.vector* right)
 	{
 		if (target != right)
 		{
-			std.i* rightFirst = *(std.i**)((nint)right + 12);
-			std.i* rightLast = *(std.i**)((nint)right + 16);
+			std.basic_string* rightFirst = *(std.basic_string**)((nint)right + 12);
+			std.basic_string* rightLast = *(std.basic_string**)((nint)right + 16);
 			int count = (int)(((nint)rightLast - (nint)rightFirst) / 28);
 			if (count == 0)
 			{
@@ -703,20 +703,20 @@ internal partial class Module1 {
 			}
 			else
 			{
-				std.i* first = *(std.i**)((nint)target + 12);
-				std.i* last = *(std.i**)((nint)target + 16);
+				std.basic_string* first = *(std.basic_string**)((nint)target + 12);
+				std.basic_string* last = *(std.basic_string**)((nint)target + 16);
 				int size = (int)(((nint)last - (nint)first) / 28);
 				if ((uint)count <= (uint)size)
 				{
-					std.i* newLast = CopyStrings(rightFirst, rightLast, first);
-					std.i* oldLast = *(std.i**)((nint)target + 16);
-					std.i* ptr = newLast;
+					std.basic_string* newLast = CopyStrings(rightFirst, rightLast, first);
+					std.basic_string* oldLast = *(std.basic_string**)((nint)target + 16);
+					std.basic_string* ptr = newLast;
 					while (ptr != oldLast)
 					{
 						DestroyString(ptr);
-						ptr = (std.i*)((nint)ptr + 28);
+						ptr = (std.basic_string*)((nint)ptr + 28);
 					}
-					*(std.i**)((nint)target + 16) = (std.i*)((nint)(*(std.i**)((nint)target + 12)) + (nint)count * 28);
+					*(std.basic_string**)((nint)target + 16) = (std.basic_string*)((nint)(*(std.basic_string**)((nint)target + 12)) + (nint)count * 28);
 				}
 				else
 				{
@@ -727,29 +727,29 @@ internal partial class Module1 {
 					}
 					else
 					{
-						capacity = (int)(((nint)(*(std.i**)((nint)target + 20)) - (nint)first) / 28);
+						capacity = (int)(((nint)(*(std.basic_string**)((nint)target + 20)) - (nint)first) / 28);
 					}
 					if ((uint)count <= (uint)capacity)
 					{
-						std.i* middle = (std.i*)((nint)rightFirst + (nint)size * 28);
+						std.basic_string* middle = (std.basic_string*)((nint)rightFirst + (nint)size * 28);
 						CopyStrings(rightFirst, middle, first);
-						*(std.i**)((nint)target + 16) = CopyConstructStrings(target, middle, rightLast, last);
+						*(std.basic_string**)((nint)target + 16) = CopyConstructStrings(target, middle, rightLast, last);
 					}
 					else
 					{
 						if (first != null)
 						{
-							std.i* ptr = first;
+							std.basic_string* ptr = first;
 							while (ptr != last)
 							{
 								DestroyString(ptr);
-								ptr = (std.i*)((nint)ptr + 28);
+								ptr = (std.basic_string*)((nint)ptr + 28);
 							}
 							delete(*(void**)((nint)target + 12));
 						}
 						if (BuyStorage(target, (uint)count))
 						{
-							*(std.i**)((nint)target + 16) = CopyConstructStrings(target, rightFirst, rightLast, *(std.i**)((nint)target + 12));
+							*(std.basic_string**)((nint)target + 16) = CopyConstructStrings(target, rightFirst, rightLast, *(std.basic_string**)((nint)target + 12));
 						}
 					}
 				}
@@ -758,47 +758,47 @@ internal partial class Module1 {
 		return target;
 	}
 
-	internal static unsafe std.x* VectorBegin(std.ad* vector, std.x* iterator)
+	internal static unsafe std.vector.iterator* VectorBegin(std.vector* vector, std.vector.iterator* iterator)
 	{
-		std.i* first = *(std.i**)((nint)vector + 12);
+		std.basic_string* first = *(std.basic_string**)((nint)vector + 12);
 		*(int*)iterator = 0;
-		if (first > *(std.i**)((nint)vector + 16))
+		if (first > *(std.basic_string**)((nint)vector + 16))
 		{
 			_invalid_parameter_noinfo();
 		}
 		*(int*)iterator = *(int*)vector;
-		*(std.i**)((nint)iterator + 4) = first;
+		*(std.basic_string**)((nint)iterator + 4) = first;
 		return iterator;
 	}
 
-	internal static unsafe std.x* VectorEnd(std.ad* vector, std.x* iterator)
+	internal static unsafe std.vector.iterator* VectorEnd(std.vector* vector, std.vector.iterator* iterator)
 	{
-		std.i* last = *(std.i**)((nint)vector + 16);
+		std.basic_string* last = *(std.basic_string**)((nint)vector + 16);
 		*(int*)iterator = 0;
-		if (*(std.i**)((nint)vector + 12) > last)
+		if (*(std.basic_string**)((nint)vector + 12) > last)
 		{
 			_invalid_parameter_noinfo();
 		}
 		*(int*)iterator = *(int*)vector;
-		*(std.i**)((nint)iterator + 4) = last;
+		*(std.basic_string**)((nint)iterator + 4) = last;
 		return iterator;
 	}
 
-	internal static unsafe std.z.const_iterator* MakeHeadIterator(std.z* tree, std.z.const_iterator* iterator)
+	internal static unsafe std.tree.const_iterator* MakeHeadIterator(std.tree* tree, std.tree.const_iterator* iterator)
 	{
 		*(int*)((nint)iterator + 4) = *(int*)((nint)tree + 24);
 		*(int*)iterator = *(int*)tree;
 		return iterator;
 	}
 
-	internal static unsafe std.z.const_iterator* IncrementIterator(std.z.const_iterator* iterator)
+	internal static unsafe std.tree.const_iterator* IncrementIterator(std.tree.const_iterator* iterator)
 	{
 		MoveToNextNode(iterator);
 		return iterator;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool IteratorsDiffer(std.z.const_iterator* left, std.z.const_iterator* right)
+	internal static unsafe bool IteratorsDiffer(std.tree.const_iterator* left, std.tree.const_iterator* right)
 	{
 		uint container = (uint)(*(int*)left);
 		if (container == 0u || (int)container != *(int*)right)
@@ -809,7 +809,7 @@ internal partial class Module1 {
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool VectorIteratorsDiffer(std.x* left, std.x* right)
+	internal static unsafe bool VectorIteratorsDiffer(std.vector.iterator* left, std.vector.iterator* right)
 	{
 		uint container = (uint)(*(int*)left);
 		if (container == 0u || (int)container != *(int*)right)
@@ -830,7 +830,7 @@ internal partial class Module1 {
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool BuyStorage(std.ad* vector, uint capacity)
+	internal static unsafe bool BuyStorage(std.vector* vector, uint capacity)
 	{
 		*(int*)((nint)vector + 12) = 0;
 		*(int*)((nint)vector + 16) = 0;
@@ -843,38 +843,38 @@ internal partial class Module1 {
 		{
 			ThrowVectorTooLong();
 		}
-		std.i* ptr = AllocateStrings((NativeHandle*)((nint)vector + 8), capacity);
-		*(std.i**)((nint)vector + 12) = ptr;
-		*(std.i**)((nint)vector + 16) = ptr;
-		*(std.i**)((nint)vector + 20) = (std.i*)((nint)ptr + (int)capacity * 28);
+		std.basic_string* ptr = AllocateStrings((NativeHandle*)((nint)vector + 8), capacity);
+		*(std.basic_string**)((nint)vector + 12) = ptr;
+		*(std.basic_string**)((nint)vector + 16) = ptr;
+		*(std.basic_string**)((nint)vector + 20) = (std.basic_string*)((nint)ptr + (int)capacity * 28);
 		return true;
 	}
 
-	internal static unsafe void DestroyRange(std.ad* vector, std.i* first, std.i* last)
+	internal static unsafe void DestroyRange(std.vector* vector, std.basic_string* first, std.basic_string* last)
 	{
-		std.i* ptr = first;
+		std.basic_string* ptr = first;
 		if (first != last)
 		{
 			do
 			{
 				DestroyString(ptr);
-				ptr = (std.i*)((nint)ptr + 28);
+				ptr = (std.basic_string*)((nint)ptr + 28);
 			}
 			while (ptr != last);
 		}
 	}
 
-	internal static unsafe void TidyVector(std.ad* vector)
+	internal static unsafe void TidyVector(std.vector* vector)
 	{
-		std.i* first = *(std.i**)((nint)vector + 12);
+		std.basic_string* first = *(std.basic_string**)((nint)vector + 12);
 		if (first != null)
 		{
-			std.i* last = *(std.i**)((nint)vector + 16);
-			std.i* ptr = first;
+			std.basic_string* last = *(std.basic_string**)((nint)vector + 16);
+			std.basic_string* ptr = first;
 			while (ptr != last)
 			{
 				DestroyString(ptr);
-				ptr = (std.i*)((nint)ptr + 28);
+				ptr = (std.basic_string*)((nint)ptr + 28);
 			}
 			delete(*(void**)((nint)vector + 12));
 		}
@@ -883,7 +883,7 @@ internal partial class Module1 {
 		*(int*)((nint)vector + 20) = 0;
 	}
 
-	internal static unsafe void DeallocateStrings(NativeHandle* allocator, std.i* ptr, uint count)
+	internal static unsafe void DeallocateStrings(NativeHandle* allocator, std.basic_string* ptr, uint count)
 	{
 		delete((void*)ptr);
 	}
@@ -901,34 +901,34 @@ internal partial class Module1 {
 		return (long*)((nint)ptr + (int)(count * 8u));
 	}
 
-	internal static unsafe sbyte* NodeIsNil(std.al._Node* node)
+	internal static unsafe sbyte* NodeIsNil(std.tree._Node* node)
 	{
 		return (sbyte*)((nint)node + 69);
 	}
 
-	internal static unsafe std.al._Node** NodeLeft(std.al._Node* node)
+	internal static unsafe std.tree._Node** NodeLeft(std.tree._Node* node)
 	{
-		return (std.al._Node**)node;
+		return (std.tree._Node**)node;
 	}
 
-	internal static unsafe std.al._Node** NodeParent(std.al._Node* node)
+	internal static unsafe std.tree._Node** NodeParent(std.tree._Node* node)
 	{
-		return (std.al._Node**)((nint)node + 4);
+		return (std.tree._Node**)((nint)node + 4);
 	}
 
-	internal static unsafe std.al._Node** NodeRight(std.al._Node* node)
+	internal static unsafe std.tree._Node** NodeRight(std.tree._Node* node)
 	{
-		return (std.al._Node**)((nint)node + 8);
+		return (std.tree._Node**)((nint)node + 8);
 	}
 
-	internal static unsafe void FreeNode(std.ao* allocator, std.al._Node* node, uint count)
+	internal static unsafe void FreeNode(std.node_allocator* allocator, std.tree._Node* node, uint count)
 	{
 		delete((void*)node);
 	}
 
-	internal static unsafe std.al._Node** TreeRoot(std.z* tree)
+	internal static unsafe std.tree._Node** TreeRoot(std.tree* tree)
 	{
-		return (std.al._Node**)((nint)(*(std.al._Node**)((nint)tree + 24)) + 4);
+		return (std.tree._Node**)((nint)(*(std.tree._Node**)((nint)tree + 24)) + 4);
 	}
 
 	internal static unsafe void DeallocateLongs(std.ap* allocator, long* ptr, uint count)
@@ -936,39 +936,39 @@ internal partial class Module1 {
 		delete((void*)ptr);
 	}
 
-	internal static unsafe sbyte* NodeColor(std.al._Node* node)
+	internal static unsafe sbyte* NodeColor(std.tree._Node* node)
 	{
 		return (sbyte*)((nint)node + 68);
 	}
 
-	internal static unsafe std.i* CopyStrings(std.i* first, std.i* last, std.i* dest)
+	internal static unsafe std.basic_string* CopyStrings(std.basic_string* first, std.basic_string* last, std.basic_string* dest)
 	{
-		std.i* result = (std.i*)(((nint)last - (nint)first) / 28 * 28 + (nint)dest);
-		std.i* ptr = first;
+		std.basic_string* result = (std.basic_string*)(((nint)last - (nint)first) / 28 * 28 + (nint)dest);
+		std.basic_string* ptr = first;
 		if (first != last)
 		{
 			nint offset = (nint)dest - (nint)first;
 			do
 			{
-				AssignString((std.i*)(offset + (nint)ptr), ptr);
-				ptr = (std.i*)((nint)ptr + 28);
+				AssignString((std.basic_string*)(offset + (nint)ptr), ptr);
+				ptr = (std.basic_string*)((nint)ptr + 28);
 			}
 			while (ptr != last);
 		}
 		return result;
 	}
 
-	internal static unsafe std.i* CopyStringsBackward(std.i* first, std.i* last, std.i* dest)
+	internal static unsafe std.basic_string* CopyStringsBackward(std.basic_string* first, std.basic_string* last, std.basic_string* dest)
 	{
-		std.i* result = (std.i*)((nint)dest - ((nint)last - (nint)first) / 28 * 28);
-		std.i* ptr = last;
+		std.basic_string* result = (std.basic_string*)((nint)dest - ((nint)last - (nint)first) / 28 * 28);
+		std.basic_string* ptr = last;
 		if (first != last)
 		{
 			nint offset = (nint)dest - (nint)last;
 			do
 			{
-				ptr = (std.i*)((nint)ptr - 28);
-				AssignStringFrom((std.i*)(offset + (nint)ptr), ptr);
+				ptr = (std.basic_string*)((nint)ptr - 28);
+				AssignStringFrom((std.basic_string*)(offset + (nint)ptr), ptr);
 			}
 			while (ptr != first);
 		}
@@ -1009,10 +1009,10 @@ internal partial class Module1 {
 		}
 	}
 
-	internal static unsafe void ConstructStringAt(NativeHandle* allocator, std.i* ptr, std.i* value)
+	internal static unsafe void ConstructStringAt(NativeHandle* allocator, std.basic_string* ptr, std.basic_string* value)
 	{
 		void* place = (void*)ptr;
-		std.i* target = ptr;
+		std.basic_string* target = ptr;
 		bool constructed = false;
 		try
 		{
@@ -1031,7 +1031,7 @@ internal partial class Module1 {
 		}
 	}
 
-	internal static unsafe string ToManagedString(std.i* str)
+	internal static unsafe string ToManagedString(std.basic_string* str)
 	{
 		IntPtr intPtr = new IntPtr((void*)GetStringCStr(str));
 		return Marshal.PtrToStringAnsi(intPtr);

@@ -1,28 +1,27 @@
 // Native types of the module, opaque to the managed side: it only passes pointers to them.
 namespace std
 {
-	internal struct i { }
-	internal struct ad { }
-	internal struct x { }
-	internal struct z
+	internal struct basic_string { }
+	internal struct vector
+	{
+		internal struct iterator { }
+	}
+	internal struct tree
 	{
 		internal struct const_iterator { }
+		internal struct _Node { }
 	}
-	internal struct u { }
+	internal struct istream { }
 	internal struct exception { }
 	internal struct logic_error { }
 	internal struct ae { }
 	internal struct aj { }
 	internal struct ak { }
-	internal struct al
-	{
-		internal struct _Node { }
-	}
-	internal struct ao { }
+	internal struct node_allocator { }
 	internal struct ap { }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	internal struct LanguageSupport { }
 
