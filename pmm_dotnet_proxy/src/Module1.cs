@@ -427,7 +427,7 @@ internal partial class Module1 {
 			{
 				Cleanup(support, null);
 			}
-			ThrowModuleLoadException(GetSlotString((HandleSlot*)support), (Exception)null);
+			ThrowModuleLoadException(GetSlotString((HandleSlot*)support), null);
 		}
 	}
 
@@ -445,7 +445,7 @@ internal partial class Module1 {
 	[DebuggerStepThrough]
 	internal static unsafe HandleSlot* AllocateSlot(HandleSlot* slot)
 	{
-		IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
+		IntPtr handle = (IntPtr)GCHandle.Alloc(null);
 		*(void**)slot = handle.ToPointer();
 		return slot;
 	}
@@ -464,7 +464,7 @@ internal partial class Module1 {
 	{
 		IntPtr handle = new IntPtr(*(void**)slot);
 		GCHandle gcHandle = (GCHandle)handle;
-		gcHandle.Target = (object)message;
+		gcHandle.Target = message;
 		return slot;
 	}
 
@@ -485,8 +485,7 @@ internal partial class Module1 {
 	{
 		if (ManagedTokenHandle != null)
 		{
-			IntPtr intPtr = new IntPtr(ManagedTokenHandle);
-			return (ValueType)GCHandle.FromIntPtr(intPtr);
+			return GCHandle.FromIntPtr(new IntPtr(ManagedTokenHandle));
 		}
 		return null;
 	}
@@ -535,8 +534,7 @@ internal partial class Module1 {
 		int result = 0;
 		if (AcquireManagedToken())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(0x80);
-			__onexitbegin_m = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+			__onexitbegin_m = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(0x80).ToPointer());
 			__onexitend_m = __onexitbegin_m;
 			__exit_list_size_m = 32u;
 			result = 1;
@@ -549,8 +547,7 @@ internal partial class Module1 {
 	{
 		if (AcquireManagedToken())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(0x80);
-			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(0x80).ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}
@@ -622,9 +619,7 @@ internal partial class Module1 {
 		for (int num = 0; num < files.Length; num++)
 		{
 			string fileName = Path.GetFileName(files[num]);
-			String text = Path.Combine(prefix, fileName);
-			string sourceFileName = Path.Combine(dir, fileName);
-			zip.addFileToZip(text, sourceFileName);
+			zip.addFileToZip(Path.Combine(prefix, fileName), Path.Combine(dir, fileName));
 		}
 		string[] directories = Directory.GetDirectories(dir);
 		for (int num = 0; num < directories.Length; num++)
@@ -800,8 +795,8 @@ internal partial class Module1 {
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool IteratorsDiffer(std.tree.const_iterator* left, std.tree.const_iterator* right)
 	{
-		uint container = (uint)(*(int*)left);
-		if (container == 0u || (int)container != *(int*)right)
+		int container = *(int*)left;
+		if (container == 0 || container != *(int*)right)
 		{
 			_invalid_parameter_noinfo();
 		}
@@ -811,8 +806,8 @@ internal partial class Module1 {
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool VectorIteratorsDiffer(std.vector.iterator* left, std.vector.iterator* right)
 	{
-		uint container = (uint)(*(int*)left);
-		if (container == 0u || (int)container != *(int*)right)
+		int container = *(int*)left;
+		if (container == 0 || container != *(int*)right)
 		{
 			_invalid_parameter_noinfo();
 		}
@@ -885,7 +880,7 @@ internal partial class Module1 {
 
 	internal static unsafe void DeallocateStrings(NativeHandle* allocator, std.basic_string* ptr, uint count)
 	{
-		delete((void*)ptr);
+		delete(ptr);
 	}
 
 	internal static unsafe long* FillLongs(std.ae* allocator, long* ptr, uint count, long* value)
@@ -923,7 +918,7 @@ internal partial class Module1 {
 
 	internal static unsafe void FreeNode(std.node_allocator* allocator, std.tree._Node* node, uint count)
 	{
-		delete((void*)node);
+		delete(node);
 	}
 
 	internal static unsafe std.tree._Node** TreeRoot(std.tree* tree)
@@ -933,7 +928,7 @@ internal partial class Module1 {
 
 	internal static unsafe void DeallocateLongs(std.ap* allocator, long* ptr, uint count)
 	{
-		delete((void*)ptr);
+		delete(ptr);
 	}
 
 	internal static unsafe sbyte* NodeColor(std.tree._Node* node)
@@ -977,12 +972,12 @@ internal partial class Module1 {
 
 	internal static unsafe long* CopyLongs(std.ae* allocator, long* first, long* last, long* ptr)
 	{
-		uint count = (uint)(int)(((nint)last - (nint)first) >> 3);
+		uint count = (uint)(((nint)last - (nint)first) >> 3);
 		int byteCount = (int)count * 8;
 		nint end = byteCount + (nint)ptr;
 		if (count > 0u)
 		{
-			memmove_s((void*)ptr, (uint)byteCount, (void*)first, (uint)byteCount);
+			memmove_s(ptr, (uint)byteCount, first, (uint)byteCount);
 		}
 		return (long*)end;
 	}
@@ -994,7 +989,7 @@ internal partial class Module1 {
 		long* result = (long*)((nint)dest - byteCount);
 		if (count > 0)
 		{
-			memmove_s((void*)result, (uint)byteCount, (void*)first, (uint)byteCount);
+			memmove_s(result, (uint)byteCount, first, (uint)byteCount);
 		}
 		return result;
 	}
@@ -1011,8 +1006,6 @@ internal partial class Module1 {
 
 	internal static unsafe void ConstructStringAt(NativeHandle* allocator, std.basic_string* ptr, std.basic_string* value)
 	{
-		void* place = (void*)ptr;
-		std.basic_string* target = ptr;
 		bool constructed = false;
 		try
 		{
@@ -1026,14 +1019,13 @@ internal partial class Module1 {
 		{
 			if (!constructed)
 			{
-				delete((void*)target, place);
+				delete(ptr, ptr);
 			}
 		}
 	}
 
 	internal static unsafe string ToManagedString(std.basic_string* str)
 	{
-		IntPtr intPtr = new IntPtr((void*)GetStringCStr(str));
-		return Marshal.PtrToStringAnsi(intPtr);
+		return Marshal.PtrToStringAnsi(new IntPtr(GetStringCStr(str)));
 	}
 }
